@@ -74,7 +74,7 @@ namespace ImageDiags
                 else
                     sw.WriteLine(string.Format("Locale        = {0}", cultureName));
 
-                sw.WriteLine(string.Format("Markerfile    = {0}", Util.GetMarkerFileName()));
+                sw.WriteLine(string.Format("Markerfile    = {0}", Crashdump.GetMarkerFile()));
                 sw.WriteLine(string.Format("Computer Name = {0}", Util.QueryWMISingleValue(@"root\CIMV2", "SELECT DNSHostName FROM Win32_ComputerSystem")));
                 sw.WriteLine(string.Format("Domain        = {0}", Util.QueryWMISingleValue(@"root\CIMV2", "SELECT Domain FROM Win32_ComputerSystem")));
 

@@ -240,7 +240,8 @@ namespace ImageDiags
 
                 // The local log is always deleted on exit, even in UI mode and on errors, so it
                 // survives only inside the archive or the network copy.
-                File.Delete(FileLocations.LogFilePath);
+                if (File.Exists(FileLocations.LogFilePath))
+                    File.Delete(FileLocations.LogFilePath);
             }
 
             Util.FreeConsole();

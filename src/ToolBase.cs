@@ -136,14 +136,14 @@ namespace ImageDiags
 
         /// <summary>
         /// Gets/Sets whether the tool will be included in the run. NOTE: Will
-        /// only apply to those tools where the priority is not specified
+        /// not apply to those tools where the priority is Required
         /// </summary>
         public bool Enabled
         {
             get { return enabled; }
             set
             {
-                if (priority != ToolPriority.NotSpecified)
+                if (priority != ToolPriority.Required)
                 {
                     enabled = value;
 
