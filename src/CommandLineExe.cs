@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 
 namespace ImageDiags
 {
@@ -58,7 +59,7 @@ namespace ImageDiags
         {
             bool captureToLog = !string.IsNullOrEmpty(logFilePath);
             bool redirect = !useShellExecute && (textWriter != null || captureToLog);
-            StringWriter output = new StringWriter();
+            string output = string.Empty;
 
             using (Process process = new Process())
             {
@@ -69,21 +70,11 @@ namespace ImageDiags
                 process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 process.StartInfo.RedirectStandardOutput = redirect;
                 process.StartInfo.RedirectStandardError = redirect;
-                DataReceivedEventHandler received = (sender, e) =>
-                {
-                    if (e.Data != null)
-                        lock (output)
-                            output.WriteLine(e.Data);
-                };
-                process.OutputDataReceived += received;
-                process.ErrorDataReceived += received;
-
                 process.Start();
-                if (redirect)
-                {
-                    process.BeginOutputReadLine();
-                    process.BeginErrorReadLine();
-                }
+
+                // The output is passed on as the program wrote it, line ends included.
+                Task<string> standardOutput = redirect ? process.StandardOutput.ReadToEndAsync() : Task.FromResult(string.Empty);
+                Task<string> standardError = redirect ? process.StandardError.ReadToEndAsync() : Task.FromResult(string.Empty);
 
                 if (!process.WaitForExit(timeout))
                 {
@@ -93,19 +84,15 @@ namespace ImageDiags
                     errorMessage = "Timed out";
                 }
                 else
-                {
-                    process.WaitForExit();
                     exitCode = process.ExitCode;
-                }
+
+                output = standardOutput.Result + standardError.Result;
             }
 
-            lock (output)
-            {
-                if (textWriter != null)
-                    textWriter.Write(output.ToString());
-                if (captureToLog && redirect && !File.Exists(logFilePath))
-                    File.WriteAllText(logFilePath, output.ToString());
-            }
+            if (textWriter != null)
+                textWriter.Write(output);
+            if (captureToLog && redirect && !File.Exists(logFilePath))
+                File.WriteAllText(logFilePath, output);
         }
     }
 }

@@ -116,12 +116,11 @@ namespace ImageDiags
                     // Do not get any $_.DeviceID that are going to look like the following:
                     // DeviceID: ROOT\SCAMDRIVER\0000
                     // DeviceID: STORAGE\VolumeSnapshot\HarddiskVolumeSnapshot3
-                    if ( (!mo.GetPropertyValue(DEVICE_ID).ToString().Contains("\\ROOT")) &&
-                        (!mo.GetPropertyValue(DEVICE_ID).ToString().Contains(@"\STORAGE\VOLUMESNAPSHOT")) )
+                    if ( (!mo.GetPropertyValue(DEVICE_ID).ToString().StartsWith("ROOT\\", StringComparison.OrdinalIgnoreCase)) &&
+                        (!mo.GetPropertyValue(DEVICE_ID).ToString().StartsWith(@"STORAGE\VOLUMESNAPSHOT\", StringComparison.OrdinalIgnoreCase)) )
                     {
-                        // The filter above uses Contains, so it also drops any ID with those
-                        // segments anywhere past the first character. Only the DeviceID property
-                        // is read without a null guard.
+                        // The filter above drops the IDs that begin with those segments, in any
+                        // letter case. Only the DeviceID property is read without a null guard.
                         DeviceObj d = new DeviceObj();  // Make a DeviceObj for each valid Device ID
 
                         // Basic information for show array 

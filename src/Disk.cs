@@ -161,9 +161,9 @@ namespace ImageDiags
             {
                 // Use architecture-specific SmarctCtl.exe
                 if (Environment.Is64BitOperatingSystem)
-                    SMARTCTL_FILENAME = "ImageDiags\\Disk\\smartctl64.exe";
+                    SMARTCTL_FILENAME = Path.Combine(toolPath, "smartctl64.exe");
                 else
-                    SMARTCTL_FILENAME = "ImageDiags\\Disk\\smartctl32.exe";
+                    SMARTCTL_FILENAME = Path.Combine(toolPath, "smartctl32.exe");
 
                 Process smartPP = new Process();
                 StringWriter smartStr = new StringWriter();

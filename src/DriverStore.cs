@@ -267,9 +267,9 @@ namespace ImageDiags
                         // blank.
                         driverDevice.DeviceName = mydevice?.DeviceName ?? "";
                         driverDevice.InfName = inf;
-                        // The check reads mydevice.DeviceName, which throws when mydevice is null;
-                        // the outer catch then ends enumeration of the remaining packages.
-                        if (className == null && driverOem == null && mydevice.DeviceName == null && inf == null && version == null)
+                        // The check reads driverDevice.DeviceName, which is set even when no
+                        // device uses the package.
+                        if (className == null && driverOem == null && driverDevice.DeviceName == null && inf == null && version == null)
                         {
                             continue;
                         }

@@ -16,7 +16,7 @@ namespace ImageDiags
         {
             public EngineeringReport(string fromPath, string category)
             {
-                FromPath = fromPath;
+                FromPath = Environment.ExpandEnvironmentVariables(fromPath);
                 Category = category;
             }
 
@@ -26,8 +26,8 @@ namespace ImageDiags
         }
 
         /// <summary>
-        /// Files under C:\System.sav\logs go to PreinstallLogs, the other factory files to
-        /// Preinstall, as the IMAGE tool's annotations expect.
+        /// The logs the other tools name. Files under C:\System.sav\logs go to PreinstallLogs,
+        /// the other factory files to Preinstall, as the IMAGE tool's annotations expect.
         /// </summary>
         private static readonly EngineeringReport[] engineeringReports =
         {
@@ -36,6 +36,9 @@ namespace ImageDiags
             new EngineeringReport(@"C:\SYSTEM.SAV\CTO.TXT", "Preinstall"),
             new EngineeringReport(@"C:\SYSTEM.SAV\CTOHW.TXT", "Preinstall"),
             new EngineeringReport(@"C:\SYSTEM.SAV\cpqdl.ini", "Preinstall"),
+            new EngineeringReport(@"%windir%\logs\cbs\cbs.log", "CBS"),
+            new EngineeringReport(@"%SystemRoot%\System32\winevt\Logs\System.evtx", "EventLogs"),
+            new EngineeringReport(@"%SystemRoot%\System32\winevt\Logs\Application.evtx", "EventLogs"),
         };
 
         public EngineeringReportsCollector() : base("LOGS", "System Logs")

@@ -394,19 +394,18 @@ namespace ImageDiags
                     StringWriter sw = new StringWriter();
                     sw.WriteLine(Util.TraverseSingleRegItem(sw, key, "Ginadll", 1));
                     Log.Write(sw.ToString());
-                    sw.Flush();
+                    sw = new StringWriter();
                     key.Close();
                     Log.Write();
 
                     key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Pointsec Mobile Tech");
                     if (key != null)
                     {
-                        // The same writer is reused and never cleared, because Flush does not
-                        // empty a StringWriter. Each later Log.Write therefore repeats the earlier
-                        // sections' text as well.
+                        // Each section is written from a new writer, so no later Log.Write
+                        // repeats an earlier section's text.
                         sw.WriteLine(Util.TraverseRegTree(sw, key, 1));
                         Log.Write(sw.ToString());
-                        sw.Flush();
+                        sw = new StringWriter();
                         Log.Write();
                         if (key != null) { key.Close(); }
                     }
@@ -416,7 +415,7 @@ namespace ImageDiags
                     {
                         sw.WriteLine(Util.TraverseRegTree(sw, key, 1));
                         Log.Write(sw.ToString());
-                        sw.Flush();
+                        sw = new StringWriter();
                         Log.Write();
                         if (key != null) { key.Close(); }
                     }
@@ -426,7 +425,7 @@ namespace ImageDiags
                     {
                         sw.WriteLine(Util.TraverseRegTree(sw, key, 1));
                         Log.Write(sw.ToString());
-                        sw.Flush();
+                        sw = new StringWriter();
                         Log.Write();
                         if (key != null) { key.Close(); }
                     }

@@ -126,7 +126,7 @@ namespace ImageDiags
                         base.Run();
                         sw.WriteLine(OutputTextWriter.ToString());
 
-                        OutputTextWriter.Flush();
+                        OutputTextWriter = new StringWriter();
 
                     }
 
@@ -137,7 +137,7 @@ namespace ImageDiags
                     base.Run();
                     sw.WriteLine(OutputTextWriter.ToString());
 
-                    OutputTextWriter.Flush();
+                    OutputTextWriter = new StringWriter();
 
                     //--  SMBIOS info
                     sw.WriteLine(" [SMBIOS]");
@@ -147,7 +147,7 @@ namespace ImageDiags
                     base.Run();
                     sw.WriteLine(OutputTextWriter.ToString());
 
-                    OutputTextWriter.Flush();
+                    OutputTextWriter = new StringWriter();
 
                     // The ACPI dump goes to a log file rather than the captured output, and that
                     // file is archived only if it exists.

@@ -502,10 +502,9 @@ namespace ImageDiags {
 					output.WriteLine("OS License - dlv");
 					output.WriteLine("----------------");
 					output.WriteLine(commandLineExe.OutputTextWriter.ToString());
-					// The output writer is not cleared between the two runs, so "dlv all" comes
-					// out after the text of the first run.
+					// A new output writer, so "dlv all" does not repeat the text of the first run.
 					commandLineExe.Arguments = $"{text} /dlv all";
-					commandLineExe.OutputTextWriter.Flush();
+					commandLineExe.OutputTextWriter = new StringWriter();
 					commandLineExe.Run();
 					output.WriteLine("OS License - dlv all");
 					output.WriteLine("----------------");

@@ -95,7 +95,7 @@ namespace ImageDiags.Tools
                     {
                         // Files under system.sav\logs are archived in a PreinstallLogs folder and
                         // everything else in Preinstall, so the annotation must match that layout.
-                        string preinstallSubPath = (strLine.Contains("system.sav\\logs")) ? "Logs" : string.Empty;
+                        string preinstallSubPath = (strLine.IndexOf("system.sav\\logs", StringComparison.OrdinalIgnoreCase) >= 0) ? "Logs" : string.Empty;
                         sw.WriteLine(Util.CreateRelatedFileAnnotation(string.Format(@"System Logs\Preinstall{0}\{1}", preinstallSubPath, Path.GetFileName(strLine))));
                     }
                 }

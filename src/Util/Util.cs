@@ -690,28 +690,34 @@ namespace ImageDiags
 
         /// <summary>
         /// Writes the key, its values and its subkeys to tw, indented by level, and returns the
-        /// writer's text.
+        /// text written.
         /// </summary>
         public static string TraverseRegTree(TextWriter tw, RegistryKey key, int indent)
         {
-            tw.WriteLine("{0}[{1}]", new string(' ', indent * 2), key.Name);
+            StringWriter tree = new StringWriter();
+            tree.WriteLine("{0}[{1}]", new string(' ', indent * 2), key.Name);
             foreach (string valueName in key.GetValueNames())
-                TraverseSingleRegItem(tw, key, valueName, indent + 1);
+                TraverseSingleRegItem(tree, key, valueName, indent + 1);
             foreach (string subKeyName in key.GetSubKeyNames())
             {
                 using (RegistryKey subKey = key.OpenSubKey(subKeyName))
                 {
                     if (subKey != null)
-                        TraverseRegTree(tw, subKey, indent + 1);
+                        TraverseRegTree(tree, subKey, indent + 1);
                 }
             }
-            return tw.ToString();
+            tw.Write(tree.ToString());
+            return tree.ToString();
         }
 
+        /// <summary>
+        /// Writes one value as "name = value", indented by level, and returns the line.
+        /// </summary>
         public static string TraverseSingleRegItem(TextWriter tw, RegistryKey key, string valueName, int indent)
         {
-            tw.WriteLine("{0}{1} = {2}", new string(' ', indent * 2), valueName.Length == 0 ? "(Default)" : valueName, ValueToString(key.GetValue(valueName)));
-            return tw.ToString();
+            string line = string.Format("{0}{1} = {2}", new string(' ', indent * 2), valueName.Length == 0 ? "(Default)" : valueName, ValueToString(key.GetValue(valueName)));
+            tw.WriteLine(line);
+            return line;
         }
 
         public static string ConvertFormatBinaryByteArray(byte[] bytes)

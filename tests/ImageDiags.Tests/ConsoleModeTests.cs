@@ -11,13 +11,29 @@ namespace ImageDiags.Tests
     /// <summary>
     /// The console mode of ImageDiags.exe, run as a user starts it.
     /// </summary>
+    [Collection("Full run")]
     public class ConsoleModeTests
     {
         private const string LicencePrompt = "Enter Y if you agree";
+        private readonly FullRun fullRun;
+
+        public ConsoleModeTests(FullRun fullRun)
+        {
+            this.fullRun = fullRun;
+        }
 
         internal static string[] Console(params string[] args)
         {
             return new[] { "-UI:false", "-SKIPUPDATE" }.Concat(args).ToArray();
+        }
+
+        /// <summary>
+        /// Console mode with only the required tools, which can't be switched off.
+        /// </summary>
+        internal static string[] QuickConsole(params string[] args)
+        {
+            return Console(ToolsCollection.Tools.Values.Where(t => t.Priority != ToolPriority.Required)
+                .Select(t => "-" + t.CommandName + ":false").Concat(args).ToArray());
         }
 
         [Fact]
@@ -34,7 +50,7 @@ namespace ImageDiags.Tests
         [Fact]
         public void LicenceAgreedWithY_RunsTheTools()
         {
-            ProgramRun run = new ProgramRun().StartInTerminal(Console()).Type(LicencePrompt, "y").WaitForExit();
+            ProgramRun run = new ProgramRun().StartInTerminal(QuickConsole()).Type(LicencePrompt, "y").WaitForExit();
 
             Assert.Equal(0, run.ExitCode);
             Assert.Contains("[Computer]", run.StandardOutput);
@@ -44,25 +60,16 @@ namespace ImageDiags.Tests
         [Fact]
         public void YesAgree_ArchivesLogBenchmarksAndReportWithASectionPerTool()
         {
-            ProgramRun run = new ProgramRun().Run(Console("-YESAGREE"));
-
-            Assert.Equal(0, run.ExitCode);
-            string archive = Assert.Single(run.Files("IDR_*.zip"));
-            string name = Path.GetFileNameWithoutExtension(archive);
-            using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(run.AppDir, archive)))
-            {
-                Assert.Equal(new[] { "DevLogs/ToolBenchmarks.txt", name + ".htm", name + ".log" },
-                    zip.Entries.Select(e => e.FullName).Where(n => n.StartsWith("DevLogs/") || n.StartsWith(name)).OrderBy(n => n));
-                string log = new StreamReader(zip.GetEntry(name + ".log").Open()).ReadToEnd();
-                string html = new StreamReader(zip.GetEntry(name + ".htm").Open()).ReadToEnd();
-                string[] toolsRun = Regex.Match(log, @"Tools completed:\r?\n(.*?)\r?\n\r?\n", RegexOptions.Singleline).Groups[1].Value
-                    .Split('\n').Select(l => l.Split('\t')[0].Trim()).ToArray();
-                Assert.Contains("Computer", toolsRun);
-                // MER switches itself off when McAfee is absent, which drops its section.
-                foreach (string tool in toolsRun.Where(t => t != "MCAfee MER"))
-                    Assert.Contains(string.Format("<div id=\"{0}\">", tool), html);
-            }
-            Assert.Empty(run.Files("IDR_*.log"));
+            Assert.Equal(0, fullRun.Run.ExitCode);
+            string name = Path.GetFileNameWithoutExtension(fullRun.ArchiveName);
+            Assert.Equal(new[] { "DevLogs/ToolBenchmarks.txt", name + ".htm", name + ".log" },
+                fullRun.Entries.Where(n => n.StartsWith("DevLogs/") || n.StartsWith(name)).OrderBy(n => n));
+            string[] toolsRun = Regex.Match(fullRun.Log, @"Tools completed:\r?\n(.*?)\r?\n\r?\n", RegexOptions.Singleline).Groups[1].Value
+                .Split('\n').Select(l => l.Split('\t')[0].Trim()).ToArray();
+            Assert.Equal(ToolsCollection.Tools.Count - 1, toolsRun.Length);
+            foreach (string tool in toolsRun)
+                Assert.Contains(string.Format("<div id=\"{0}\">", tool), fullRun.Html);
+            Assert.Empty(fullRun.Run.Files("IDR_*.log"));
         }
 
         [Fact]
@@ -81,7 +88,7 @@ namespace ImageDiags.Tests
         {
             ProgramRun first = new ProgramRun().StartInTerminal(Console()).Type(LicencePrompt, "");
 
-            ProgramRun second = new ProgramRun(first.AppDir).Run(Console("-YESAGREE"));
+            ProgramRun second = new ProgramRun(first.AppDir).Run(QuickConsole("-YESAGREE"));
 
             first.Type(LicencePrompt, "n").WaitForExit();
             Assert.Equal(1, second.ExitCode);
@@ -95,7 +102,7 @@ namespace ImageDiags.Tests
             string logPath = run.AppDir + "-logs";
             Directory.CreateDirectory(logPath);
 
-            run.Run(Console("-YESAGREE", "-LOGPATH:" + logPath));
+            run.Run(QuickConsole("-YESAGREE", "-LOGPATH:" + logPath));
 
             string archive = Assert.Single(run.Files("IDR_*.zip"));
             Assert.Equal(new[] { Path.ChangeExtension(archive, ".log") }, Directory.GetFiles(logPath).Select(Path.GetFileName));
@@ -104,10 +111,10 @@ namespace ImageDiags.Tests
         [Fact]
         public void SecondRun_NumbersItsArchive()
         {
-            ProgramRun run = new ProgramRun().Run(Console("-YESAGREE"));
+            ProgramRun run = new ProgramRun().Run(QuickConsole("-YESAGREE"));
             string first = Assert.Single(run.Files("IDR_*.zip"));
 
-            run.Run(Console("-YESAGREE"));
+            run.Run(QuickConsole("-YESAGREE"));
 
             Assert.Equal(new[] { first, Path.GetFileNameWithoutExtension(first) + "_1.zip" }, run.Files("IDR_*.zip"));
         }
