@@ -44,6 +44,7 @@ namespace ImageDiags.UI
             Pages = new Dictionary<string, PageControl>();
             foreach (PageControl page in new PageControl[] { licensePage, problemAreasPage, optionsPage, progressPage })
             {
+                page.Dock = DockStyle.Fill;
                 page.PageStatusUpdate += Page_PageStatusUpdate;
                 page.PageComplete += Page_PageComplete;
                 Pages.Add(page.Title, page);

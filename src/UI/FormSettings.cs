@@ -61,7 +61,7 @@ namespace ImageDiags.UI
                 this.checkBoxes[i] = new CheckBox();
                 this.checkBoxes[i].Location = new Point(12, top);
                 this.checkBoxes[i].Name = "checkBox" + boolSettings[i];
-                this.checkBoxes[i].Size = new Size(396, 20);
+                this.checkBoxes[i].Size = new Size(396, 22);
                 this.checkBoxes[i].Text = boolSettings[i];
                 this.Controls.Add(this.checkBoxes[i]);
                 top += 24;

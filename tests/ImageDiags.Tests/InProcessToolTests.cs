@@ -22,7 +22,7 @@ namespace ImageDiags.Tests
             Assert.Contains("- Secure Boot is available", log);
             string dlvAll = log.Substring(log.IndexOf("OS License - dlv all"));
             Assert.Contains("Office 21", dlvAll);
-            Assert.Equal(1, Regex.Matches(dlvAll, "Software licensing service version").Count);
+            Assert.Single(Regex.Matches(dlvAll, "Software licensing service version"));
         }
 
         [Fact]

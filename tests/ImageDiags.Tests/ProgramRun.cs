@@ -31,7 +31,8 @@ namespace ImageDiags.Tests
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             AppDir = Path.Combine(baseDir, "runs", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(AppDir);
-            foreach (string file in Directory.GetFiles(baseDir).Where(f => !Path.GetFileName(f).StartsWith("ImageDiags.Tests")))
+            string[] programFiles = { ".exe", ".dll", ".config", ".xml" };
+            foreach (string file in Directory.GetFiles(baseDir).Where(f => programFiles.Contains(Path.GetExtension(f)) && !Path.GetFileName(f).StartsWith("ImageDiags.Tests")))
                 File.Copy(file, Path.Combine(AppDir, Path.GetFileName(file)));
             // The copy must not lie under the temp folder, or console mode refuses to run.
             Directory.CreateDirectory(TempDir);
@@ -95,8 +96,6 @@ namespace ImageDiags.Tests
             startInfo.RedirectStandardOutput = true;
             startInfo.RedirectStandardError = true;
             startInfo.EnvironmentVariables["TMPDIR"] = TempDir;
-            foreach (var variable in Environment)
-                startInfo.EnvironmentVariables[variable.Key] = variable.Value;
 
             process = new Process { StartInfo = startInfo };
             process.Start();
@@ -115,8 +114,6 @@ namespace ImageDiags.Tests
         }
 
         private Thread[] readers;
-
-        public System.Collections.Generic.Dictionary<string, string> Environment { get; } = new System.Collections.Generic.Dictionary<string, string>();
 
         /// <summary>
         /// Waits for the text to be shown, then types the keys.

@@ -157,11 +157,11 @@ namespace ImageDiags.UI.Pages {
                         System.Configuration.ConfigurationManager.AppSettings ["COLLECTION_TYPE_MSG"] = "Collection Type: By Problem Area";
                     }
                 }
-                // LoadPage appends to both without clearing them. They are emptied here to avoid
-                // duplicates on the next visit.
-                checkedListBox.ClearItems ();
-                problemAreas.Clear ();
             }
+            // LoadPage appends to both without clearing them. They are emptied here, whichever
+            // options were chosen, to avoid duplicates on the next visit.
+            checkedListBox.ClearItems ();
+            problemAreas.Clear ();
         }
         private void checkedListBox_ItemCheckChanged (object sender, System.EventArgs e)  {
             // Check changes on disabled items are ignored. Other items are disabled only while
@@ -235,6 +235,9 @@ namespace ImageDiags.UI.Pages {
                 NextPage = Program.MainForm.Pages ["Progress"];
             }
             checkBoxDefaultOptionsOFF.Enabled = ((System.Windows.Forms.CheckBox)sender).Checked;
+            // Without the Options page, default options OFF would leave no tool to run.
+            if (!((System.Windows.Forms.CheckBox)sender).Checked)
+                checkBoxDefaultOptionsOFF.Checked = false;
         }
         private void checkBoxDefaultOptionsOFF_CheckedChanged(object sender, System.EventArgs e) {
             // Turning default options OFF locks the problem area list, because UnloadPage ignores
