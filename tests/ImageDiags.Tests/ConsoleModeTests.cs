@@ -84,6 +84,18 @@ namespace ImageDiags.Tests
         }
 
         [Fact]
+        public void SwitchesInTheExeName_AreRead()
+        {
+            ProgramRun run = new ProgramRun { ExeName = "ImageDiags -YESAGREE.exe" };
+            File.Move(Path.Combine(run.AppDir, "ImageDiags.exe"), Path.Combine(run.AppDir, run.ExeName));
+
+            run.Run(QuickConsole());
+
+            Assert.DoesNotContain("LICENSE AGREEMENT", run.StandardOutput);
+            Assert.Single(run.Files("IDR_*.zip"));
+        }
+
+        [Fact]
         public void SecondInstance_ExitsWithOne()
         {
             ProgramRun first = new ProgramRun().StartInTerminal(Console()).Type(LicencePrompt, "");

@@ -62,9 +62,14 @@ namespace ImageDiags.Tests
         /// <summary>
         /// Starts the program with its input redirected, so it reads no keys.
         /// </summary>
+        /// <summary>
+        /// The program's file name in the copy.
+        /// </summary>
+        public string ExeName { get; set; } = "ImageDiags.exe";
+
         public ProgramRun Start(params string[] args)
         {
-            Start("mono", "ImageDiags.exe " + Quote(args));
+            Start("mono", "\"" + ExeName + "\" " + Quote(args));
             process.StandardInput.Close();
             return this;
         }
