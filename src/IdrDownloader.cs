@@ -19,7 +19,7 @@ namespace ImageDiags
         /// </summary>
         public const string README_NAME = "ImageDiagsVersion.txt";
 
-        public const string EXE_NAME = "ImageDiags.exe";
+        private const string EXE_NAME = "ImageDiags.exe";
 
         public event DownloadProgressChangedEventHandler ProgEvent;
 

@@ -5,7 +5,7 @@ namespace ImageDiags
     /// <summary>
     /// A text progress bar on the console, e.g. "[##########----------]  50%".
     /// </summary>
-    public class ProgressBar : IDisposable, IProgress<double>
+    public class ProgressBar : IDisposable
     {
         private const int BLOCK_COUNT = 20;
         private readonly object progressLock = new object();
