@@ -46,5 +46,19 @@ namespace ImageDiags.Tests
                 Assert.Contains("Problem running CollectSrsV2Logs.ps1", log);
             }
         }
+
+        [Fact]
+        public void Dock_WhenNoNamespaceMatchesTheProvidersName_ReportsTheProviderMissing()
+        {
+            using (StandInData.Wmi(
+                "<Namespace Name=\"root\\CIMV2\"><Class Name=\"Win32_PnPEntity\"><Instance><P Name=\"PNPDeviceID\">USB\\VID_03F0&amp;PID_0A6B\\5&amp;1</P></Instance></Class></Namespace>" +
+                "<Namespace Name=\"root\\HP\\InstrumentedBIOS\" />"))
+            {
+                string log = ToolRun.Log("DOCK");
+
+                Assert.Contains("\"HP USB-C/A Universal Dock G2\" dock connected.", log);
+                Assert.Contains("Failed to install ETag WMI provider. Try installing manually.", log);
+            }
+        }
     }
 }
