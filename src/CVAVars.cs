@@ -18,9 +18,9 @@ namespace ImageDiags
                 { "<windir>", windows },
                 { "<winsysdir>", system },
                 { "<drivers>", Path.Combine(system, "drivers") },
-                { "<progfiles>", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) },
-                { "<programfilesdir>", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) },
-                { "<commonfilesdir>", Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles) },
+                { "<progfiles>", Environment.GetEnvironmentVariable("ProgramFiles") ?? string.Empty },
+                { "<programfilesdir>", Environment.GetEnvironmentVariable("ProgramFiles") ?? string.Empty },
+                { "<commonfilesdir>", Environment.GetEnvironmentVariable("CommonProgramFiles") ?? string.Empty },
             };
             return variables.TryGetValue(directoryVariable, out directoryPath);
         }

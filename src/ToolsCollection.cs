@@ -20,6 +20,7 @@ namespace ImageDiags
             Add(new FullCollectionTool());
             Add(new HPIA());
             Add(new SDM());
+            Add(new SoftpaqAnalysis());
             Add(new ApplicationInfo());            
             Add(new Device());
             Add(new CPUInfo());

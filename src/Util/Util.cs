@@ -113,6 +113,9 @@ namespace ImageDiags
                 sw.WriteLine("  -YESAGREE             accept the license agreement");
                 sw.WriteLine("  -SKIPUPDATE           do not check for a newer version");
                 sw.WriteLine("  -UPDATEURL:<url>      location of the newer version");
+                sw.WriteLine("  -PRODUCTCATALOGURL:<url>  the product catalog (ProductCatalog.zip) of SP");
+                sw.WriteLine("  -SKIP_PC_DOWNLOAD     SP reads the catalog already in ImageDiags\\SP");
+                sw.WriteLine("  -SKIP_CVA_DOWNLOAD    SP reads the .cva files already in ImageDiags\\SP");
                 sw.WriteLine("  -LOGPATH:<folder>     copy the log to this folder");
                 sw.WriteLine("  -DUMPPATH:<folder>    also analyze the crash dumps in this folder");
                 sw.WriteLine("  -DC:false             do not archive crash dump files");
@@ -170,7 +173,11 @@ namespace ImageDiags
 
         public static string ProductCatalogURL
         {
-            get { return VENDOR_FTP_SITE + ProductCatalogFileName; }
+            get
+            {
+                string url = GetStringConfigSetting("PRODUCTCATALOGURL");
+                return string.IsNullOrEmpty(url) ? VENDOR_FTP_SITE + ProductCatalogFileName : url;
+            }
         }
 
         public static string ProductCatalogFileName

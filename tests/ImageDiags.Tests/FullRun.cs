@@ -7,13 +7,16 @@ using Xunit;
 namespace ImageDiags.Tests
 {
     /// <summary>
-    /// One console run of every tool (-ALL) on the stand-in machine, shared by the tool tests.
+    /// One console run of every tool (-ALL) on the stand-in machine, with the stand-in softpaq
+    /// catalog served, shared by the tool tests.
     /// </summary>
     public sealed class FullRun
     {
         public FullRun()
         {
-            Run = new ProgramRun().Run(ConsoleModeTests.Console("-YESAGREE", "-ALL"));
+            Run = new ProgramRun();
+            using (UpdateServer catalog = UpdateServer.Catalog(Run.AppDir + "-catalog"))
+                Run.Run(ConsoleModeTests.Console("-YESAGREE", "-ALL", "-PRODUCTCATALOGURL:" + catalog.CatalogUrl));
             ArchiveName = Run.Files("IDR_*.zip").Single();
             using (ZipArchive zip = ZipFile.OpenRead(Path.Combine(Run.AppDir, ArchiveName)))
             {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -7,7 +8,8 @@ using System.Threading;
 namespace ImageDiags.Tests
 {
     /// <summary>
-    /// Serves the files of a folder on 127.0.0.1, standing in for the update location.
+    /// Serves the files of a folder on 127.0.0.1, standing in for the update location or the
+    /// softpaq server.
     /// </summary>
     internal sealed class UpdateServer : IDisposable
     {
@@ -41,6 +43,29 @@ namespace ImageDiags.Tests
                     catch (Exception) { }
                 }
             }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>
+        /// Serves the stand-in softpaq catalog of stubs/catalog: its .cva files, and
+        /// ProductCatalog.zip made of its ProductCatalog folder with this server's address in
+        /// place of {server}.
+        /// </summary>
+        public static UpdateServer Catalog(string folder)
+        {
+            UpdateServer server = new UpdateServer(folder);
+            string catalog = Path.Combine(ProgramRun.RepoRoot, "stubs", "catalog");
+            foreach (string cva in Directory.GetFiles(catalog, "*.cva"))
+                File.Copy(cva, Path.Combine(folder, Path.GetFileName(cva)));
+            using (ZipArchive zip = ZipFile.Open(Path.Combine(folder, "ProductCatalog.zip"), ZipArchiveMode.Create))
+                foreach (string xml in Directory.GetFiles(Path.Combine(catalog, "ProductCatalog")))
+                    using (StreamWriter entry = new StreamWriter(zip.CreateEntry("ProductCatalog/" + Path.GetFileName(xml)).Open()))
+                        entry.Write(File.ReadAllText(xml).Replace("{server}", server.Url));
+            return server;
+        }
+
+        public string CatalogUrl
+        {
+            get { return Url + "ProductCatalog.zip"; }
         }
 
         public string Folder { get; private set; }
