@@ -135,6 +135,9 @@ namespace ImageDiags
             }
             catch (Exception e)
             {
+                errorMessage = e.Message;
+                exitCode = 1;
+
                 Log.Write("Exception running HP Image Assistant.");
                 Log.Write(e);
             }

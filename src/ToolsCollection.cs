@@ -362,7 +362,7 @@ namespace ImageDiags
                 {
                     foreach (KeyValuePair<string,ITool> tool in tools)
                     {
-                        if (tool.Value.Enabled)
+                        if ((tool.Value.Enabled || FullCollection) && tool.Value.Priority <= toolPriority && !tool.Value.CommandName.Equals("ALL"))
                             totalProgress++;
                     }
                 }

@@ -203,5 +203,16 @@ namespace ImageDiags.Tests
             Assert.Contains("Error installing SDM. Try installing manually first.", run.Section("Softpaq Download Manager"));
             Assert.Contains("msiexec /i", run.Run.StandardOutput);
         }
+
+        [Fact]
+        public void FailedHpia_IsReportedAndSdmRunsInItsPlace()
+        {
+            ProgramRun quick = new ProgramRun().Run(ConsoleModeTests.QuickConsole("-YESAGREE", "-HPIA", "-SDM"));
+
+            Assert.Contains("HP Image Assistant\t\texit:1", quick.StandardOutput);
+            Assert.DoesNotContain("HPIA was run successfully", quick.StandardOutput);
+            Assert.Contains("Error installing SDM. Try installing manually first.", quick.StandardOutput);
+            Assert.Equal(new[] { ConsoleModeTests.ToolsCompleted(quick.StandardOutput).Length }, ConsoleModeTests.StepTotals(quick.StandardOutput));
+        }
     }
 }

@@ -36,6 +36,20 @@ namespace ImageDiags.Tests
                 .Select(t => "-" + t.CommandName + ":false").Concat(args).ToArray());
         }
 
+        internal static string[] ToolsCompleted(string log)
+        {
+            return Regex.Match(log, @"Tools completed:\r?\n(.*?)\r?\n\r?\n", RegexOptions.Singleline).Groups[1].Value
+                .Split('\n').Select(l => l.Split('\t')[0].Trim()).ToArray();
+        }
+
+        /// <summary>
+        /// The distinct totals N of the "Step n of N" lines.
+        /// </summary>
+        internal static int[] StepTotals(string output)
+        {
+            return Regex.Matches(output, @"Step \d+ of (\d+)").Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).Distinct().ToArray();
+        }
+
         [Fact]
         public void LicenceDeclined_ExitsWithoutRunningTools()
         {
@@ -64,9 +78,9 @@ namespace ImageDiags.Tests
             string name = Path.GetFileNameWithoutExtension(fullRun.ArchiveName);
             Assert.Equal(new[] { "DevLogs/ToolBenchmarks.txt", name + ".htm", name + ".log" },
                 fullRun.Entries.Where(n => n.StartsWith("DevLogs/") || n.StartsWith(name)).OrderBy(n => n));
-            string[] toolsRun = Regex.Match(fullRun.Log, @"Tools completed:\r?\n(.*?)\r?\n\r?\n", RegexOptions.Singleline).Groups[1].Value
-                .Split('\n').Select(l => l.Split('\t')[0].Trim()).ToArray();
+            string[] toolsRun = ToolsCompleted(fullRun.Log);
             Assert.Equal(ToolsCollection.Tools.Count - 1, toolsRun.Length);
+            Assert.Equal(new[] { toolsRun.Length }, StepTotals(fullRun.Run.StandardOutput));
             foreach (string tool in toolsRun)
                 Assert.Contains(string.Format("<div id=\"{0}\">", tool), fullRun.Html);
             Assert.Empty(fullRun.Run.Files("IDR_*.log"));
