@@ -107,7 +107,7 @@ namespace ImageDiags
 
                 // The exact string comparison means a localized or differently worded WMI result
                 // skips the 32-bit view.
-                if (osArch.Equals("64-bit"))
+                if ("64-bit".Equals(osArch))
                 {
                     string regKeyPath = @"SOFTWARE\Wow6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
                     RegistryKey localMachine = Registry.LocalMachine;
@@ -160,13 +160,13 @@ namespace ImageDiags
                 // instead of adding duplicates.
                 GetFullZoomVersions(ref InstalledApps);
 
-                // The table is written only when the WMI query and the Zoom step succeed; an
-                // exception in either skips it.
+                // The table is written only when the Zoom step succeeds; an exception there skips
+                // it and is logged.
                 Util.WriteCollectionToTable(InstalledApps, tableFields, "", false, "Name");
             }
-            catch
+            catch (Exception ex)
             {
-                // Do Nothing.
+                Log.Write(ex);
             }
 
             /*Get the MS Teams version that each user has installed

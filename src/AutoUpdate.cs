@@ -39,6 +39,9 @@ namespace ImageDiags
         /// <param name="downloader"></param>
         public static void PerformUpdate(string[] args, IdrDownloader downloader = null)
         {
+            string exeLocation = System.Reflection.Assembly.GetExecutingAssembly().Location;
+            string oldDest = Path.Combine(Util.ApplicationPath, "OLDImageDiags.exe");
+
             try
             {
                 if (downloader == null)
@@ -59,9 +62,6 @@ namespace ImageDiags
                     Log.Write(ex.Message);
                     return;
                 }
-
-                string exeLocation = System.Reflection.Assembly.GetExecutingAssembly().Location;
-                string oldDest = Path.Combine(Environment.CurrentDirectory, "OLDImageDiags.exe");
 
                 if (File.Exists(oldDest))
                 {
@@ -85,7 +85,7 @@ namespace ImageDiags
                 // Add the original arguments to the argument string builder
                 foreach (string str in args)
                 {
-                    sb.Append(str);
+                    sb.Append(AutoUpload.QuoteArgument(str));
                     sb.Append(" ");
                 }
                 // Add the new argument indicating that a new version is running
@@ -101,9 +101,12 @@ namespace ImageDiags
                 p.Start();
                 Environment.Exit(0);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // Continue with current version if an error occurs.
+                // Continue with current version if an error occurs, with its executable back in place.
+                Log.Write(ex);
+                if (!File.Exists(exeLocation) && File.Exists(oldDest))
+                    File.Move(oldDest, exeLocation);
             }
         }
 

@@ -58,8 +58,8 @@ namespace ImageDiags
 				p.WaitForExit();
 
 				// cleanup
-				if (File.Exists("HPRCAutoUpload.exe"))
-					File.Delete("HPRCAutoUpload.exe");
+				if (File.Exists(Path.Combine(dependencyPath, "HPRCAutoUpload.exe")))
+					File.Delete(Path.Combine(dependencyPath, "HPRCAutoUpload.exe"));
 
 				CleanupSeleniumDependencies();
 
@@ -84,7 +84,7 @@ namespace ImageDiags
 		}
 
 		// Wraps a value in quotes so that it is passed to the process as a single argument
-		private static string QuoteArgument(string value)
+		internal static string QuoteArgument(string value)
 		{
 			if (string.IsNullOrEmpty(value))
 				return "\"\"";

@@ -122,16 +122,15 @@ namespace ImageDiags
                     {
                         // For example, <r i="6"> becomes key "r6".
                         string key = string.Format("r{0}", xmlReader.GetAttribute("i"));
-                        // ReadElementContentAsString moves the reader past the element, so the
-                        // next Read skips a node; adjacent r or p elements with nothing between
-                        // them can therefore be missed.
-                        string val = xmlReader.ReadElementContentAsString();
+                        // ReadString stops on the end tag, so the next Read reaches an adjacent
+                        // r or p element.
+                        string val = xmlReader.ReadString();
                         ResultsFromXML[key] = val;
                     }
                     if (xmlReader.NodeType == XmlNodeType.Element && xmlReader.Name == "p")
                     {
                         string key = string.Format("p{0}", xmlReader.GetAttribute("i"));
-                        string val = xmlReader.ReadElementContentAsString();
+                        string val = xmlReader.ReadString();
                         ResultsFromXML[key] = val;
                     }
                 }
@@ -146,6 +145,9 @@ namespace ImageDiags
                 {
                     
                     string val = string.Empty;
+                    // A node the tool did not write, e.g. a fourth cell voltage, has no row.
+                    if (!ResultsFromXML.ContainsKey(item.Key))
+                        continue;
                     if (item.Key.StartsWith("r"))
                         val = GetResultString(ResultsFromXML[item.Key]);
                     else
@@ -157,9 +159,9 @@ namespace ImageDiags
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex.Message);
+                sw.WriteLine(ex.Message);
             }
-            finally { inFile.Close(); }
+            finally { if (inFile != null) inFile.Close(); }
             return sw.ToString();
         }
 

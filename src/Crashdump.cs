@@ -58,9 +58,9 @@ namespace ImageDiags
             {
                 toolProc.StartInfo.UseShellExecute = false;
                 toolProc.StartInfo.FileName = "cscript.exe";
-                // The script and cdb.exe are both expected under the tool path; cdb's path is
-                // quoted so a tool path with spaces still reaches the script as one argument.
-                toolProc.StartInfo.Arguments = toolPath + "\\DumpCollector.VBS /maxage:180 /maxfiles:20 /debuginfo /cdbpath:\"" + ToolPath + "\\cdb.exe\"";
+                // The script and cdb.exe are both expected under the tool path; both paths are
+                // quoted so a tool path with spaces still reaches cscript as one argument each.
+                toolProc.StartInfo.Arguments = "\"" + toolPath + "\\DumpCollector.VBS\" /maxage:180 /maxfiles:20 /debuginfo /cdbpath:\"" + ToolPath + "\\cdb.exe\"";
                 toolProc.StartInfo.CreateNoWindow = true;
                 toolProc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 toolProc.StartInfo.RedirectStandardOutput = true;

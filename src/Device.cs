@@ -436,7 +436,9 @@ namespace ImageDiags
                 if ( device.Availability != " " )
                 {
                     // Get the error string based upon the Win32_PnPEntity.ConfigManagerErrorCode
-                    device.ErrorString = GetDeviceProblemString(Convert.ToInt32(device.ConfigManagerErrorCode)); 
+                    // A missing error code, held as the space marker, reads as 0.
+                    int.TryParse(device.ConfigManagerErrorCode, out int errorCode);
+                    device.ErrorString = GetDeviceProblemString(errorCode);
                     // Both conditions store the device under the same Name key, so a device
                     // matching both checks appears once.
                     deviceProblemList[device.Name] = device;
@@ -445,7 +447,8 @@ namespace ImageDiags
                 if ( device.Status == "Error" )
                 {
                     // Get the error string based upon the Win32_PnPEntity.ConfigManagerErrorCode
-                    device.ErrorString = GetDeviceProblemString(Convert.ToInt32(device.ConfigManagerErrorCode)); 
+                    int.TryParse(device.ConfigManagerErrorCode, out int errorCode);
+                    device.ErrorString = GetDeviceProblemString(errorCode);
                     deviceProblemList[device.Name] = device;
                 }
             }

@@ -189,9 +189,9 @@ namespace ImageDiags
                 // by name.
                 Util.WriteListToTable(writer, deviceCollection, new string[] { "PublishedName", "InfName", "LastModified", "Version", "DeviceName", "DriverClass" });
             }
-            catch (Exception) { }
+            catch (Exception ex) { writer.WriteLine(ex.Message); }
             // Written even if enumeration failed, so the log then gets whatever partial table the
-            // writer holds.
+            // writer holds, and the error.
             Log.Write(writer.ToString());
         }
 

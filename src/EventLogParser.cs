@@ -273,15 +273,14 @@ namespace ImageDiags
                     {
                         eventString.WriteLine("No events found.");
                     }
-
-                    // This marker is inside the try, so after an exception the block has no end
-                    // marker.
-                    eventString.WriteLine("@EndLongSection");
                 }
                 catch (Exception e)
                 {
                     eventString.WriteLine(e.Message);
                 }
+
+                // The end marker follows an exception's message too, so the block is always closed.
+                eventString.WriteLine("@EndLongSection");
 
                 return eventString.ToString();
             }

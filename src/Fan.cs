@@ -92,9 +92,8 @@ namespace ImageDiags
 
                     index = HEADER_SIZE;
 
-                    // index is reset to HEADER_SIZE for each fan, but it is not moved past unread
-                    // readings when a log stops early, so later logs are read from wherever the
-                    // last reading ended.
+                    // index is reset to HEADER_SIZE for each fan, and moved past the unread
+                    // readings when a log stops early, so each log is read from its own record.
                     for (int log = 1; log <= numLogs; log++)
                     {
                         currLog.Write(string.Format("{0:X}:{1:X}:{2:X} ", outdata[index], outdata[index + 1], outdata[index + 2]));
@@ -111,6 +110,7 @@ namespace ImageDiags
                             // A zero flags byte marks the end of the readings in this log.
                             if(outdata[index] == 0)
                             {
+                                index += (uint)(numReadings - reading) * LOG_READING_SIZE;
                                 break;
                             }
 

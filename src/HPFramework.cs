@@ -308,7 +308,7 @@ namespace ImageDiags
             
             do
             {
-                answer = Console.ReadLine();
+                answer = Console.ReadLine() ?? "no";
                 if (answer.ToLower() == "yes")
                 {
                     Console.WriteLine("Attempting to install HP SW Framework. Installer will launch in new window...");

@@ -264,12 +264,12 @@ namespace ImageDiags
                                      select category.Element(componentType);
 
 
-                // Dictionary.Add throws on a duplicate TargetComponent, and the empty catch below
-                // then drops that table and every later one.
+                // Each recommendation has its own key, as two can share a TargetComponent; the
+                // table is ordered by TargetComponent.
                 foreach (var element in filteredReport.Descendants("Recommendation"))
                 {
                     var obj = CreateRecommendationObject(element);
-                    recommendations.Add(obj.TargetComponent, obj);
+                    recommendations.Add(recommendations.Count.ToString(), obj);
                 }
 
                 Util.WriteCollectionToTable(recommendations, tableFields, "HPIA Recommended " + componentType, false, "TargetComponent");
@@ -277,8 +277,9 @@ namespace ImageDiags
                 recommendations.Clear();
             }
         }
-        catch(Exception)
+        catch(Exception e)
         {
+            Log.Write(e);
         }
 
     }

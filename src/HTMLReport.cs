@@ -139,6 +139,8 @@ namespace ImageDiags
 
                 string currentTool = string.Empty;
 
+                // A log with no tool heading leaves nothing to convert; the scripts are still written.
+                if (currentLine != null)
                 do
                 {
                     if (currentLine.StartsWith("Archived: "))
@@ -177,11 +179,11 @@ namespace ImageDiags
                         //search for URL tokens, convert to HTML code for HYPERLINK
                         string tokenFound = CheckForURLTokens(currentLine);
                         
-                        //if line has "<" or ">" do not convert anything between them and do not add hyperlinks,
-                        //this prevents parsing errors with angled brackets
+                        //if line has "<" or ">" escape them and do not add hyperlinks,
+                        //so the line shows as text and is not read as markup
                         if (currentLine.Contains("<") || currentLine.Contains(">"))
                         {
-                            sw.WriteLine(string.Format("<pre>{0}</pre>", currentLine));
+                            sw.WriteLine(string.Format("<pre>{0}</pre>", System.Net.WebUtility.HtmlEncode(currentLine)));
                         }
                         else
                         {       

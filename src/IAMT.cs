@@ -50,8 +50,8 @@ namespace ImageDiags
             {
 
                 // WRT is stopped around the discovery run and restarted only if this call reported
-                // stopping it. A service that was already stopped stays stopped. If ExecuteProcess
-                // throws, the restart is skipped.
+                // stopping it, even when ExecuteProcess throws. A service that was already stopped
+                // stays stopped.
                 bool serviceStopped = Util.StopService("WRT");
 
                 string logFilePath = Path.Combine(toolPath, PLATFORM_DISCOVERY_LOGFILENAME);
@@ -68,13 +68,18 @@ namespace ImageDiags
 
                 string imgDiagToolArguments = string.Format("/Verbose /LogFile \"{0}\"", logFilePath);
 
-                Util.ExecuteProcess(imgDiagToolPath, imgDiagToolArguments, sw, true);
+                try
+                {
+                    Util.ExecuteProcess(imgDiagToolPath, imgDiagToolArguments, sw, true);
+                }
+                finally
+                {
+                    if (serviceStopped) Util.StartService("WRT");
 
-                if (serviceStopped) Util.StartService("WRT");
-
-                // The writer must be closed to flush the buffered tool output to disk before the
-                // file is checked and parsed.
-                sw.Close();
+                    // The writer must be closed to flush the buffered tool output to disk before the
+                    // file is checked and parsed.
+                    sw.Close();
+                }
 
                 if (File.Exists(xmlFilePath))
 

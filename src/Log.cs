@@ -243,9 +243,8 @@ namespace ImageDiags
 
         private void Instance_WriteLinkAnnotation(string filename, string  folderInZip)
         {
-            // Note that the output is filename then folder, joined by a backslash, even though the
-            // parameter order suggests folder first.
-            Write("@RelatedFile -> {0}\\{1}", filename, folderInZip);
+            // The link is the folder in the archive, then the file name, joined by a backslash.
+            Write("@RelatedFile -> {0}\\{1}", folderInZip, filename);
         }
     }
 

@@ -86,6 +86,13 @@ namespace ImageDiags
                         break;
                     }
                 }
+                // A collector still running after the polling window is stopped, so that its
+                // executable can be deleted below.
+                if (!p.HasExited)
+                {
+                    p.Kill();
+                    p.WaitForExit();
+                }
                 // This is reached even when the loop times out without the file, so AddFile may
                 // receive a path that does not exist.
                 Archive.AddFile(logpath, CommandName);

@@ -30,6 +30,9 @@ namespace ImageDiags
         {
             StringWriter sw = new StringWriter();
             StringWriter out_sw = new StringWriter();
+            // Store our current directory; the UEFI information and the scheduled tasks report
+            // change it, and the finally block puts it back.
+            string oldDir = Environment.CurrentDirectory;
             sw.WriteLine("");
 
             try
@@ -73,8 +76,7 @@ namespace ImageDiags
                 Log.Write(sw.ToString());
                 sw.GetStringBuilder().Clear();
 
-                // Store and then change our current directory for getting UEFI information.
-                string oldDir = Environment.CurrentDirectory;
+                // Change our current directory for getting UEFI information.
                 // The UEFI script's efi.log is collected from toolPath, so the working directory
                 // points there while these scripts run. It is put back at line 89 before the next
                 // report.
@@ -227,7 +229,7 @@ namespace ImageDiags
                 // This script goes through RunPowershellCmd, not RunPowershell, so it gets no
                 // -ExecutionPolicy ByPass. It relies on the RemoteSigned policy set earlier, and
                 // must run before the policy is restored.
-                if (!RunPowershellCmd(scriptPath_GetScheduledTaskPS1, sw))
+                if (!RunPowershellCmd(string.Format("-File \"{0}\"", scriptPath_GetScheduledTaskPS1), sw))
                 {
                     Console.WriteLine(" Error running Powershell to Get-ScheduledTaskv4 report.");
                 }
@@ -393,11 +395,6 @@ namespace ImageDiags
                     Console.WriteLine(" Error running Powershell.");
                 }
 
-                // Reset execution policy to default.
-                if (!RunPowershellCmd(string.Format("Set-ExecutionPolicy {0}", out_sw.ToString().Trim()), sw))
-                {
-                    Console.WriteLine(" Error running Powershell.");
-                }
                 Log.Write(sw.ToString());
                 sw.GetStringBuilder().Clear();
             }
@@ -411,6 +408,14 @@ namespace ImageDiags
             }
             finally
             {
+                // Reset execution policy to default, on every path after it was read. The writer
+                // may be closed by now, so the output goes to the console.
+                if (out_sw.ToString().Trim().Length > 0 && !RunPowershellCmd(string.Format("Set-ExecutionPolicy {0}", out_sw.ToString().Trim()), Console.Out))
+                {
+                    Console.WriteLine(" Error running Powershell.");
+                }
+                Environment.CurrentDirectory = oldDir;
+
                 // Runs on every exit path, including the early return when PowerShell is missing.
                 // On the normal path the buffer was already cleared after the last section, so
                 // this writes nothing more.
@@ -425,7 +430,9 @@ namespace ImageDiags
         public static bool IsInstalled()
         {
             RegistryKey pKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\PowerShell\1");
-            int result = (int)pKey.GetValue("Install");
+            if (pKey == null)
+                return false;
+            int result = (int)pKey.GetValue("Install", 0);
             pKey.Close();
             return Convert.ToBoolean(result);
         }

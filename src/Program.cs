@@ -307,9 +307,9 @@ namespace ImageDiags
                 {
                     string baseFileName = Path.GetFileNameWithoutExtension(f);
 
-                    // Any archive whose name ends in a digit is kept, even one belonging to
-                    // another serial number, so its suffix can decide the next number.
-                    if (Char.IsNumber(baseFileName[baseFileName.Length - 1]))
+                    // An archive of this serial number whose name ends in a digit is kept, so its
+                    // suffix can decide the next number.
+                    if (Char.IsNumber(baseFileName[baseFileName.Length - 1]) && baseFileName.StartsWith(string.Format("IDR_{0}_", fileName)))
                     {
                         sameSerialFiles.Add(f);
                     }

@@ -32,8 +32,8 @@ namespace ImageDiags
         public Boolean isDocked = false;
 
         /// <summary>
-        /// Keys must match the parsed EC text exactly, including "0x" and upper-case hex digits. A
-        /// code that is not in the table makes its row be skipped.
+        /// Keys are "0x" and the last two upper-case hex digits of the parsed EC text. A code that
+        /// is not in the table makes its row be skipped.
         /// </summary>
         private IDictionary<string, string> ecShutdownValues = new Dictionary<string, string>()
         {
@@ -285,7 +285,7 @@ namespace ImageDiags
 
                         // A missing line, a line without '=', or a code not in the table throws,
                         // and that row is silently left out.
-                        sb.AppendLine(string.Format("{0,-17} {1,-7} {2}", bufferValue, bufferData, ecShutdownValues[bufferData]));
+                        sb.AppendLine(string.Format("{0,-17} {1,-7} {2}", bufferValue, bufferData, ecShutdownValues["0x" + bufferData.Substring(bufferData.Length - 2)]));
                     }
                     catch (Exception)
                     {
@@ -361,7 +361,7 @@ namespace ImageDiags
                         }
                     }
                     //KITKAT
-                    if (s.StartsWith("In Port 0x"))
+                    if (s.TrimStart().StartsWith("In Port 0x"))
                     {
 
                         if (s.EndsWith("0x00"))

@@ -213,9 +213,10 @@ namespace ImageDiags
 
             try
             {
-                // The old report is deleted first so that its existence afterwards reflects only
-                // this run.
+                // The old reports are deleted first so that their existence afterwards reflects
+                // only this run.
                 if (File.Exists(sMachineProfilePath)) File.Delete(sMachineProfilePath);
+                if (File.Exists("C:\\ProgramData\\HP\\HP SoftPaq Download Manager\\SoftPaqReport.csv")) File.Delete("C:\\ProgramData\\HP\\HP SoftPaq Download Manager\\SoftPaqReport.csv");
                 Process p = new Process();
                 p.StartInfo.UseShellExecute = false;
                 p.StartInfo.FileName = installationLocation;

@@ -127,7 +127,7 @@ namespace ImageDiags
                 // If several instances are returned, the last one's size is used.
                 foreach (ManagementObject queryObj in searcher.Get())
                 {
-                    iSMBiosSize = Convert.ToInt16(queryObj["Size"]);
+                    iSMBiosSize = Convert.ToInt32(queryObj["Size"]);
                 }
             }
             catch (Exception)
@@ -155,7 +155,7 @@ namespace ImageDiags
                 {
                     // The size is read again here and overwrites the caller's value, whatever it
                     // was.
-                    iSMBiosSize = Convert.ToInt16(queryObj["Size"]);
+                    iSMBiosSize = Convert.ToInt32(queryObj["Size"]);
                     // A missing data property reports a size of 0, so Run prints no dump.
                     if (queryObj["SMBiosData"]==null)
                     {

@@ -354,7 +354,7 @@ namespace ImageDiags {
 
 				Process p = new Process();
 				p.StartInfo.FileName = cpinfo;
-				p.StartInfo.Arguments = string.Format("-q -a {0}", outPath);
+				p.StartInfo.Arguments = string.Format("-q -a \"{0}\"", outPath);
 				p.StartInfo.CreateNoWindow = true;
 				p.Start();
 				p.WaitForExit();
@@ -473,10 +473,8 @@ namespace ImageDiags {
 				proc.WaitForExit();
 
 				if (File.Exists(zipLocation)) {
-					// File.Copy without overwrite throws if a copy from an earlier run already
-					// sits in the current directory; the catch then writes only the message and
-					// the zip is not archived.
-					File.Copy(zipLocation, Path.Combine(Environment.CurrentDirectory, reportName));
+					// A copy from an earlier run in the current directory is overwritten.
+					File.Copy(zipLocation, Path.Combine(Environment.CurrentDirectory, reportName), true);
 					output.WriteLine(string.Format("WinMagic SecureDoc logs saved as {0}", reportName));
 
 					Archive.AddFile(Path.Combine(Environment.CurrentDirectory, reportName), CommandName);

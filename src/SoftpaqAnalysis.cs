@@ -133,7 +133,8 @@ namespace ImageDiags
                 List<string> softpaqGroup = pair.Value;
                 if (softpaqGroup.Count > 1)
                 {
-                    string maxSoftpaqId = softpaqGroup.Max();
+                    // Ids are compared as numbers: a longer id is the newer one.
+                    string maxSoftpaqId = softpaqGroup.OrderBy(id => id.Length).ThenBy(id => id, StringComparer.Ordinal).Last();
                     foreach (string softpaqId in softpaqGroup)
                     {
                         if (!softpaqId.Equals(maxSoftpaqId)) supercededSoftpaqs.Add(softpaqId);
@@ -917,7 +918,7 @@ namespace ImageDiags
                             break;
                         }
                         string[] segments = line.Split('=');
-                        if(segments.Length>=1)
+                        if(segments.Length>1)
                         {
                             if (softPaq.Name.Equals(string.Empty))
                             { 
@@ -940,7 +941,7 @@ namespace ImageDiags
                         }
 
                         string[] segments = line.Split('=');
-                        if (segments.Length >= 1)
+                        if (segments.Length > 1)
                         {
                             if (segments[0].Equals("Category", StringComparison.InvariantCultureIgnoreCase))
                             {                               
@@ -1077,13 +1078,13 @@ namespace ImageDiags
                         if (line.StartsWith("SupersededSoftpaqNumber", StringComparison.OrdinalIgnoreCase))
                         {
                             string[] segments = line.Split('=');
-                            if (segments.Length >= 1)
+                            if (segments.Length > 1)
                                 softPaq.SupersededSoftPaqId = segments[1];
                         }
                         else if (line.StartsWith("SoftPaqMD5", StringComparison.OrdinalIgnoreCase))
                         {
                             string[] segments = line.Split('=');
-                            if (segments.Length >= 1)
+                            if (segments.Length > 1)
                                 softPaq.MD5= segments[1];
                         }
                     }
@@ -1101,7 +1102,7 @@ namespace ImageDiags
                         }
 
                         string[] segments = line.Split('=');
-                        if (segments.Length >= 1)
+                        if (segments.Length > 1)
                         {
                             if (segments[0].Equals("Private_ReleaseType", StringComparison.InvariantCultureIgnoreCase))
                             {
@@ -1174,9 +1175,11 @@ namespace ImageDiags
                     {
                         continue;
                     }
-                    else if (softpaq.SignificantFiles.Count == 1)
+                    else
                     {
-                        softpaq.Status = softpaq.SignificantFiles[0].Status;
+                        // The first status in order (out of date, not installed, up to date ...)
+                        // of its files.
+                        softpaq.Status = softpaq.SignificantFiles.Min(file => file.Status);
                     }
                 }
             }

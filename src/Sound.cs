@@ -67,7 +67,7 @@ namespace ImageDiags
 
                 // The /b switch lists only bare file names with no directory, so each output line
                 // is just a file name.
-                string DirCommand = "dir c:\\windows\\system32\\drivers\\*.dat / b";
+                string DirCommand = "dir c:\\windows\\system32\\drivers\\*.dat /b";
 
 
                 startInfo.Arguments = string.Format("/c \"{0}\"", DirCommand);

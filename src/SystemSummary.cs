@@ -32,9 +32,8 @@ namespace ImageDiags
                 sw.WriteLine(string.Format("UUID                = {0}", Util.QueryWMISingleValue("root\\CIMV2", "SELECT UUID FROM Win32_ComputerSystemProduct")));
 
                 string memory, totalMemory;
-                // Read as a single value, so on machines with several memory modules only the
-                // capacity one query result returns is shown, not a sum.
-                memory = Util.QueryWMISingleValue("root\\CIMV2", "SELECT Capacity FROM Win32_PhysicalMemory");
+                // The capacities of all memory modules are summed.
+                memory = Util.QueryWMIList("root\\CIMV2", "SELECT Capacity FROM Win32_PhysicalMemory", "Capacity").Sum(capacity => Convert.ToDouble(capacity)).ToString();
                 totalMemory = Util.QueryWMISingleValue("root\\CIMV2", "SELECT TotalPhysicalMemory FROM Win32_ComputerSystem");
                 // Bytes to GiB: 17179869184 / 1073741824 = 16, printed as "16"; "0.##" keeps at
                 // most two decimals, e.g. 7.8945 becomes "7.89". A non-numeric result throws into
@@ -42,7 +41,7 @@ namespace ImageDiags
                 memory = (Convert.ToDouble(memory) / 1073741824.0).ToString("0.##");
                 totalMemory = (Convert.ToDouble(totalMemory) / 1073741824.0).ToString("0.##");
 
-                sw.WriteLine(string.Format("Total Memory        = {0} GB ({1} GB usable)", totalMemory, memory));
+                sw.WriteLine(string.Format("Total Memory        = {0} GB ({1} GB usable)", memory, totalMemory));
 
                 string featureByte = "None (non-HP device)", swBuild = "Unable to determine on this non-HP device";
                 // Feature byte and build number are only queried when configured as an HP machine;

@@ -207,6 +207,8 @@ namespace ImageDiags
 
         public void AddSubheading(string subheading)
         {
+            if (Subheadings == null)
+                Subheadings = new List<string>();
             Subheadings.Add(subheading);
         }
 

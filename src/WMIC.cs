@@ -107,19 +107,23 @@ namespace ImageDiags
             Process process = new Process();
             process.StartInfo = processInfo;
             process.Start();
+            // The output is read while wmic runs, so a full pipe never stalls it.
+            System.Threading.Tasks.Task<string> output = process.StandardOutput.ReadToEndAsync();
 
             if (!process.WaitForExit(timeout))
             {
                 int secs = timeout / 1000;                
                 Log.Write("wmic.exe timed out after {0} seconds.",secs);
+                process.Kill();
             }
             else
             {
                 string line = string.Empty;
+                StringReader reader = new StringReader(output.Result);
 
                 do
                 {
-                    line = process.StandardOutput.ReadLine();
+                    line = reader.ReadLine();
                     
                     // Skip empty lines
                     if (line == null)
@@ -130,10 +134,11 @@ namespace ImageDiags
                     
                     writer.WriteLine(line);                    
                 }
-                while (!process.StandardOutput.EndOfStream);
+                while (reader.Peek() != -1);
 
                 Results = writer.ToString();
             }
+            process.Close();
             
         }
                 

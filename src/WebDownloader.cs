@@ -69,7 +69,7 @@ namespace ImageDiags
             client.Credentials = new NetworkCredential(username, password);
 
             Uri uri = new Uri(url);
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3| SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;            
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;            
 
             int attempt = 1;
 
@@ -83,7 +83,7 @@ namespace ImageDiags
                 catch (Exception ex)
                 {
                     // -- retry            
-                    if (attempt < 5)
+                    if (attempt < 4)
                     {
                         Thread.Sleep(3000);
                     }

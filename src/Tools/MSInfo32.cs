@@ -35,9 +35,8 @@ namespace ImageDiags.Tools
                 }
 
                 string outputFile = Path.Combine(toolPath, "msinfo.txt");
-                // Output is written under toolPath, and the path is not quoted, so a toolPath
-                // containing spaces would split the argument.
-                Util.ExecuteProcess("cmd.exe", "/c " + string.Format("msinfo32.exe /report {0}", outputFile), new StringWriter());
+                // Output is written under toolPath; the path is quoted, as toolPath may hold spaces.
+                Util.ExecuteProcess("cmd.exe", "/c " + string.Format("msinfo32.exe /report \"{0}\"", outputFile), new StringWriter());
                 Archive.AddFile(outputFile, commandName);
             }
             catch (Exception ex)
@@ -50,7 +49,7 @@ namespace ImageDiags.Tools
             try
             {
                 string outputFile2 = Path.Combine(toolPath, "msinfo.nfo");
-                Util.ExecuteProcess("cmd.exe", "/c " + string.Format("msinfo32.exe /nfo {0}", outputFile2), new StringWriter());
+                Util.ExecuteProcess("cmd.exe", "/c " + string.Format("msinfo32.exe /nfo \"{0}\"", outputFile2), new StringWriter());
                 Archive.AddFile(outputFile2, commandName);
             }
             catch (Exception ex)

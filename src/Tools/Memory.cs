@@ -9,36 +9,40 @@ namespace ImageDiags.Tools
         #region Private Definitions
 
         /// <summary>
-        /// Values follow SMBIOSMemoryType in Win32_PhysicalMemory. 23 has no entry, so
-        /// ConvertMemoryType shows the bare number for it.
+        /// Values follow SMBIOSMemoryType in Win32_PhysicalMemory, the SMBIOS memory type codes.
+        /// Codes with no entry, such as 21 to 23, are shown by ConvertMemoryType as the bare number.
         /// </summary>
         private enum MemoryType
         {
-            Unknown = 0,
+            Unknown = 2,
             Other = 1,
-            DRAM = 2,
-            Synchronous_DRAM = 3,
-            Cache_DRAM = 4,
-            EDO = 5,
-            EDRAM = 6,
-            VRAM = 7,
-            SRAM = 8,
-            RAM = 9,
-            ROM = 10,
-            Flash = 11,
-            EEPROM = 12,
-            FEPROM = 13,
-            EPROM = 14,
-            CDRAM = 15,
-            _3DRAM = 16,
-            SDRAM = 17,
-            SGRAM = 18,
-            RDRAM = 19,
-            DDR = 20,
-            DDR2 = 21,
-            DDR2_FB_DIMM = 22,
+            DRAM = 3,
+            EDRAM = 4,
+            VRAM = 5,
+            SRAM = 6,
+            RAM = 7,
+            ROM = 8,
+            Flash = 9,
+            EEPROM = 10,
+            FEPROM = 11,
+            EPROM = 12,
+            CDRAM = 13,
+            _3DRAM = 14,
+            SDRAM = 15,
+            SGRAM = 16,
+            RDRAM = 17,
+            DDR = 18,
+            DDR2 = 19,
+            DDR2_FB_DIMM = 20,
             DDR3 = 24,
-            FBD2 = 25
+            FBD2 = 25,
+            DDR4 = 26,
+            LPDDR = 27,
+            LPDDR2 = 28,
+            LPDDR3 = 29,
+            LPDDR4 = 30,
+            DDR5 = 34,
+            LPDDR5 = 35
         }    
         
         /// <summary>

@@ -26,19 +26,15 @@ namespace ImageDiags.Tools
             {"VID_03F0&PID_0D67","CORC CCG3 FW" },
             {"VID_04F3&PID_25AD","CORC Touch FW" },
             {"VID_0BDA&PID_5412","CORC Realtek HUB" },
-            {"VID_03F0&PID_0E67","IXVEVO Video Ingest" }
+            {"VID_03F0&PID_0E67","IXVEVO Video Ingest" },
+            {"DISPLAY\\RTK","CORC_Product_ID" }
         };
-        /// <summary>
-        /// The "CORC_ProductId" label here never contains "CORC_Product_ID", so that branch in
-        /// GetComponentVersionByDevKey is not taken for it.
-        /// </summary>
         static IDictionary<string, string> deviceListDrivers = new Dictionary<string, string>
         {
             {"VEN_14F1&DEV_50F4","Conextant HD Audio" },
             {"VID_03F0&PID_0D66&COL01","HPCK_SRS" },
             {"VID_17E9&PID_4301","Displaylink Wireless" },
-            {"VEN_8086&DEV_24F3","WLAN" },
-            {"DISPLAY\\RTK","CORC_ProductId" }
+            {"VEN_8086&DEV_24F3","WLAN" }
         };
         #endregion
         public Slice() : base("UNICOMMS", "Unified Communications")

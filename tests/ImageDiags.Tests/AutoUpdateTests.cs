@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace ImageDiags.Tests
@@ -26,8 +27,11 @@ namespace ImageDiags.Tests
         public void NewerVersion_IsDownloadedWithProgressAndRelaunchedInPlaceOfTheOld()
         {
             ProgramRun run = new ProgramRun();
+            // The new version is given the original arguments, this one with a space.
+            string logPath = run.AppDir + " logs";
+            Directory.CreateDirectory(logPath);
             using (UpdateServer server = Publish(run, "99.00.000.00"))
-                run.Run(Update(server.Url));
+                run.Run(Update(server.Url).Concat(new[] { "-LOGPATH:" + logPath }).ToArray());
 
             Assert.Contains("ImageDiags is updating, please wait...", run.StandardOutput);
             Assert.Contains("] 100%", run.StandardOutput);
@@ -35,6 +39,7 @@ namespace ImageDiags.Tests
             Assert.Single(run.Files("IDR_*.zip"));
             Assert.Empty(run.Files("OLDImageDiags.exe"));
             Assert.Empty(run.Files("NEWImageDiags.exe"));
+            Assert.Single(Directory.GetFiles(logPath, "IDR_*.log"));
         }
 
         [Fact]

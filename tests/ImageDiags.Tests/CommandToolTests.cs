@@ -145,6 +145,8 @@ namespace ImageDiags.Tests
         {
             Assert.Contains("*UEFI Native (Without CSM)", run.Section("BIOS Configuration Utility"));
             Assert.Contains("BCU/BCU.log", run.Entries);
+            // The report shows a value in angle brackets as text.
+            Assert.Contains("<pre>\t&lt;Empty&gt;</pre>", run.Html);
         }
 
         [Fact]

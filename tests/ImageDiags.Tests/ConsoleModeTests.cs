@@ -139,10 +139,12 @@ namespace ImageDiags.Tests
         {
             ProgramRun run = new ProgramRun().Run(QuickConsole("-YESAGREE"));
             string first = Assert.Single(run.Files("IDR_*.zip"));
+            // Another machine's archive does not number this one's.
+            File.WriteAllText(Path.Combine(run.AppDir, "IDR_OTHERMACHINESERIAL_7.zip"), string.Empty);
 
             run.Run(QuickConsole("-YESAGREE"));
 
-            Assert.Equal(new[] { first, Path.GetFileNameWithoutExtension(first) + "_1.zip" }, run.Files("IDR_*.zip"));
+            Assert.Equal(new[] { first, Path.GetFileNameWithoutExtension(first) + "_1.zip", "IDR_OTHERMACHINESERIAL_7.zip" }, run.Files("IDR_*.zip"));
         }
     }
 }

@@ -29,7 +29,8 @@ namespace ImageDiags.Tests
             if (appDir != null)
                 return;
             string baseDir = AppDomain.CurrentDomain.BaseDirectory;
-            AppDir = Path.Combine(baseDir, "runs", Guid.NewGuid().ToString("N"));
+            // A space in the path, as a user's folder can have.
+            AppDir = Path.Combine(baseDir, "runs", "run " + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(AppDir);
             string[] programFiles = { ".exe", ".dll", ".config", ".xml" };
             foreach (string file in Directory.GetFiles(baseDir).Where(f => programFiles.Contains(Path.GetExtension(f)) && !Path.GetFileName(f).StartsWith("ImageDiags.Tests")))

@@ -35,8 +35,8 @@ namespace ImageDiags.Tests
             Assert.StartsWith("not installed", Row(section, "sp140002"));
             Assert.StartsWith("up to date", Row(section, "sp140003"));
             Assert.Contains("6.0.8960.1", Row(section, "sp140002"));
-            // sp139000 has the name of the newer sp140002; sp140004 may not be distributed.
-            Assert.DoesNotContain(" sp139000 ", section);
+            // sp99000 has the name of the newer sp140002; sp140004 may not be distributed.
+            Assert.DoesNotContain(" sp99000 ", section);
             Assert.DoesNotContain(" sp140004 ", section);
             Assert.Contains("Softpaq Analysis/sp140002.cva", run.Entries);
             Assert.Contains("Softpaq Analysis/71234.xml", run.Entries);

@@ -25,6 +25,7 @@ namespace ImageDiags.Tests
             Assert.Contains("System Id           = 8723", section);
             Assert.Contains("Feature Byte        = 3X47676J6S6b7B7H7M7R7W7m7saBapaqauawbhcAd6dUdpdqfPhKhWhkpShwi6jhk8m9.Q6;", section);
             Assert.Contains("SW Build Number     = 20WWCGAT6av", section);
+            Assert.Contains("Total Memory        = 16 GB (15.84 GB usable)", section);
             Assert.Equal("IDR_5CG0000STD.zip", run.ArchiveName);
         }
 
@@ -55,6 +56,7 @@ namespace ImageDiags.Tests
             Assert.Contains("Bank                   = BANK 0", section);
             Assert.Contains("Bank                   = BANK 2", section);
             Assert.Contains("Serial Number          = 87654321", section);
+            Assert.Contains("Memory Type            = DDR4", section);
         }
 
         [Fact]

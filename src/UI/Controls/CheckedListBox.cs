@@ -109,6 +109,7 @@ namespace ImageDiags.UI.Controls
                 this.backPanel.Controls.Remove(item);
             }
             this.lastItem = null;
+            this.selectedItem = null;
         }
 
         public void RemoveItem(CheckedListBoxItem item)
@@ -116,6 +117,9 @@ namespace ImageDiags.UI.Controls
             item.ItemSelected -= OnItemSelected;
             item.ItemCheckChanged -= OnItemCheckChanged;
             this.backPanel.Controls.Remove(item);
+            if (this.selectedItem == item) this.selectedItem = null;
+            IList<CheckedListBoxItem> items = this.Items;
+            this.lastItem = items.Count > 0 ? items[items.Count - 1] : null;
         }
 
         /// <summary>

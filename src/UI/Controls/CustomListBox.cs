@@ -69,7 +69,8 @@ namespace ImageDiags.UI.Controls
 
         public void ClearItems()
         {
-            this.Controls.Clear();
+            while (this.Controls.Count > 0)
+                this.Controls[0].Dispose();
             this.lastItem = null;
         }
     }

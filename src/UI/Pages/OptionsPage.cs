@@ -131,8 +131,8 @@ namespace ImageDiags.UI.Pages {
         /// The settings dialog is modal, and its result isn't read here.
         /// </summary>
         private void buttonSettings_Click (object sender, System.EventArgs e)   {
-            FormSettings formSettings = new FormSettings ();
-            formSettings.ShowDialog ();
+            using (FormSettings formSettings = new FormSettings ())
+                formSettings.ShowDialog ();
         }
         protected override void Dispose (bool disposing)   {
             if (disposing && (components != null))   {

@@ -58,7 +58,8 @@ namespace ImageDiags.UI.Pages {
                 xmlDocument.XmlResolver = null;
                 // The resource name must match the embedded file. If no stream is returned, the
                 // load fails into the catch below.
-                xmlDocument.Load (System.Reflection.Assembly.GetExecutingAssembly ().GetManifestResourceStream ("ImageDiags.UI.ProblemAreas.xml"));
+                using (System.IO.Stream problemAreasStream = System.Reflection.Assembly.GetExecutingAssembly ().GetManifestResourceStream ("ImageDiags.UI.ProblemAreas.xml"))
+                    xmlDocument.Load (problemAreasStream);
                 // Get root node
                 XmlNode problemAreasNode = xmlDocument.SelectSingleNode ("ProblemAreas");
                 // Without the root element nothing is listed, and the exception is only logged.

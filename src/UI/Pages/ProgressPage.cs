@@ -84,7 +84,7 @@ namespace ImageDiags.UI.Pages
                 if (cblItem != null)
                 {
                     this.checkedListBox.SelectedItem = cblItem;
-                    this.AutoScrollPosition = cblItem.Location;
+                    this.checkedListBox.AutoScrollPosition = cblItem.Location;
                 }
                 this.OnPageStatusUpdate(new PageStatusUpdateEventArgs(
                 String.Format("Running {0}. Please wait...", args.Tool.DisplayName)));
@@ -137,7 +137,11 @@ namespace ImageDiags.UI.Pages
         /// </summary>
         private void backgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            this.OnPageStatusUpdate(new PageStatusUpdateEventArgs("Execution complete!"));
+            // A failure on the worker is logged and shown; the page still completes so the
+            // user can go on.
+            if (e.Error != null)
+                Log.Write(e.Error);
+            this.OnPageStatusUpdate(new PageStatusUpdateEventArgs(e.Error == null ? "Execution complete!" : "Execution failed: " + e.Error.Message));
             OnPageComplete(new PageCompleteEventArgs(true));
             Log.WriteEvent -= progressOutputTextControl.OnWriteLine;
             ToolsCollection.ToolBeginEvent -= this.OnToolBegin;
