@@ -410,7 +410,8 @@ namespace ImageDiags
             {
                 // Reset execution policy to default, on every path after it was read. The writer
                 // may be closed by now, so the output goes to the console.
-                if (out_sw.ToString().Trim().Length > 0 && !RunPowershellCmd(string.Format("Set-ExecutionPolicy {0}", out_sw.ToString().Trim()), Console.Out))
+                string executionPolicy = out_sw.ToString().Trim();
+                if (executionPolicy.Length > 0 && !RunPowershellCmd(string.Format("Set-ExecutionPolicy {0}", executionPolicy), Console.Out))
                 {
                     Console.WriteLine(" Error running Powershell.");
                 }

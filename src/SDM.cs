@@ -210,13 +210,14 @@ namespace ImageDiags
             Console.WriteLine("Analyzing Installed SoftPaqs, please wait... ");
             // If the report file already exist, delete it
             string sMachineProfilePath = SDMReportPath;
+            string softpaqReportPath = "C:\\ProgramData\\HP\\HP SoftPaq Download Manager\\SoftPaqReport.csv";
 
             try
             {
                 // The old reports are deleted first so that their existence afterwards reflects
                 // only this run.
                 if (File.Exists(sMachineProfilePath)) File.Delete(sMachineProfilePath);
-                if (File.Exists("C:\\ProgramData\\HP\\HP SoftPaq Download Manager\\SoftPaqReport.csv")) File.Delete("C:\\ProgramData\\HP\\HP SoftPaq Download Manager\\SoftPaqReport.csv");
+                if (File.Exists(softpaqReportPath)) File.Delete(softpaqReportPath);
                 Process p = new Process();
                 p.StartInfo.UseShellExecute = false;
                 p.StartInfo.FileName = installationLocation;
@@ -242,7 +243,7 @@ namespace ImageDiags
                 // These are fixed ProgramData paths. The downloaded package file indicates a
                 // self-update, so the caller runs the program once more.
                 if (File.Exists("C:\\ProgramData\\HP\\HP SoftPaq Download Manager\\sp35546.exe")) return RunResult.NewVersionDownloaded;
-                if (!File.Exists("C:\\ProgramData\\HP\\HP SoftPaq Download Manager\\SoftPaqReport.csv")) return RunResult.NoCSV;
+                if (!File.Exists(softpaqReportPath)) return RunResult.NoCSV;
 
                 return RunResult.Success;
             }
