@@ -78,7 +78,7 @@ namespace ImageDiags
 
                 // Change our current directory for getting UEFI information.
                 // The UEFI script's efi.log is collected from toolPath, so the working directory
-                // points there while these scripts run. It is put back at line 89 before the next
+                // points there while these scripts run. It is put back once efi.log is collected, before the next
                 // report.
                 Environment.CurrentDirectory = toolPath;
 
