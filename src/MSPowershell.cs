@@ -78,8 +78,8 @@ namespace ImageDiags
 
                 // Change our current directory for getting UEFI information.
                 // The UEFI script's efi.log is collected from toolPath, so the working directory
-                // points there while these scripts run. It is put back once efi.log is collected, before the next
-                // report.
+                // points there while these scripts run. It is put back once efi.log is collected,
+                // before the next report.
                 Environment.CurrentDirectory = toolPath;
 
                 sw.WriteLine("[Diskspd Disk Benchmarks]");
